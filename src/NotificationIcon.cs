@@ -37,7 +37,7 @@ namespace SunTray
         {
             notifyIcon = new NotifyIcon();
             notificationMenu = new ContextMenu(InitializeMenu());
-            notifyIcon.Click += new EventHandler(IconClick);
+            notifyIcon.MouseClick += new MouseEventHandler(IconClick);
             ComponentResourceManager resources = new ComponentResourceManager(typeof(NotificationIcon));
             notifyIcon.Icon = (Icon)resources.GetObject("sun2");
             notifyIcon.ContextMenu = notificationMenu;
