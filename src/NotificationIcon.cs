@@ -122,11 +122,18 @@ namespace SunTray
 			public static extern bool PlaySound(byte[] data, IntPtr hMod, uint dwFlags);
 			public const uint SND_ASYNC = 0x0001;
 			public const uint SND_MEMORY = 0x0004;
+			private static GCHandle playing;
 			public static void PlayRes(byte[] byteStream)
 			{
-				// SND_ASYNC returns at once while the sound plays from the passed buffer, and a
-				// new call stops any clip still playing.
-				PlaySound(byteStream,IntPtr.Zero, SND_ASYNC | SND_MEMORY);
+				// SND_ASYNC returns at once while the sound plays from the passed buffer, so the
+				// buffer stays pinned until a new call, which stops any clip still playing.
+				lock(typeof(Winmm))
+				{
+					GCHandle old = playing;
+					playing = GCHandle.Alloc(byteStream, GCHandleType.Pinned);
+					PlaySound(byteStream,IntPtr.Zero, SND_ASYNC | SND_MEMORY);
+					if(old.IsAllocated)old.Free();
+				}
 			}
 	    }
     }
