@@ -15,7 +15,7 @@ namespace SunTray
         private ContextMenu notificationMenu;
         private Thread t;
         
-        private void RandromThread()
+        private void RandomThread()
         {
         	
 			ComponentResourceManager resources = new ComponentResourceManager(typeof(NotificationIcon));
@@ -111,7 +111,7 @@ namespace SunTray
             else
             {
               	(sender as MenuItem).Checked = true;
-            	t = new Thread(new ThreadStart(this.RandromThread));
+            	t = new Thread(new ThreadStart(this.RandomThread));
 				t.Start();
             }
         }
