@@ -13,7 +13,7 @@ namespace SunTray
         
         private NotifyIcon notifyIcon;
         private ContextMenu notificationMenu;
-        private Thread t;
+        private Thread randomThread;
         
         private void RandomThread()
         {
@@ -83,7 +83,7 @@ namespace SunTray
         {
             // Abort the timer thread first; as a foreground thread it would keep the process alive
             // after Exit.
-            if(t != null && t.IsAlive)t.Abort();            
+            if(randomThread != null && randomThread.IsAlive)randomThread.Abort();            
         	Application.Exit();
         }
         
@@ -104,15 +104,15 @@ namespace SunTray
             if ((sender as MenuItem).Checked)
             {
             	(sender as MenuItem).Checked = false;
-            	// The checked state is set only when a thread is started, so t here is the running
+            	// The checked state is set only when a thread is started, so randomThread here is the running
             	// loop.
-            	this.t.Abort();
+            	this.randomThread.Abort();
             }
             else
             {
               	(sender as MenuItem).Checked = true;
-            	t = new Thread(new ThreadStart(this.RandomThread));
-				t.Start();
+            	randomThread = new Thread(new ThreadStart(this.RandomThread));
+				randomThread.Start();
             }
         }
         

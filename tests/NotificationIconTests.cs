@@ -62,7 +62,7 @@ namespace SunTray
             MenuItem random = ((NotifyIcon)Field(app, "notifyIcon")).ContextMenu.MenuItems[0];
             using (ExecutionContext.SuppressFlow())
                 random.PerformClick();
-            Thread t = (Thread)Field(app, "t");
+            Thread t = (Thread)Field(app, "randomThread");
             Assert.IsTrue(random.Checked && t.IsAlive);
             random.PerformClick();
             Assert.IsFalse(random.Checked);
@@ -76,7 +76,7 @@ namespace SunTray
             Menu.MenuItemCollection items = ((NotifyIcon)Field(app, "notifyIcon")).ContextMenu.MenuItems;
             using (ExecutionContext.SuppressFlow())
                 items[0].PerformClick();
-            Thread t = (Thread)Field(app, "t");
+            Thread t = (Thread)Field(app, "randomThread");
             EventHandler exit = null;
             exit = delegate { Application.Idle -= exit; items[1].PerformClick(); };
             Application.Idle += exit;
